@@ -1,0 +1,167 @@
+// Stand-in for two outside parties, on http://127.0.0.1:PORT/ and the cloud folder named by
+// AZURE_STANDIN_DIR:
+// - Azure Resource Manager: GET /tenants, and GET /subscriptions of the tenant named by the "tid"
+//   claim of the bearer token (no signature is checked);
+// - the local run server of the (local) account: POST /VSCode takes a command line, writes the
+//   hex-decoded bytes of uploadRangeEncoded under local/, and saves a submitted job's script as
+//   local/jobs/<jobName>.usql. The local U-SQL runtime is not rebuilt: nothing runs the script.
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.Azure.Management.DataLake.Analytics;
+using Newtonsoft.Json.Linq;
+
+namespace AzureStandIn
+{
+    public class StandIn : IDisposable
+    {
+        private readonly HttpListener _listener = new HttpListener();
+
+        public static void Main(string[] args)
+        {
+            using (new StandIn(int.Parse(args[0])))
+            {
+                Console.WriteLine("Azure stand-in on http://127.0.0.1:{0}/, cloud folder {1}", args[0], CloudFolder.Dir);
+                Thread.Sleep(Timeout.Infinite);
+            }
+        }
+
+        public StandIn(int port)
+        {
+            _listener.Prefixes.Add(string.Format("http://127.0.0.1:{0}/", port));
+            _listener.Start();
+            Task.Run(Listen);
+        }
+
+        private async Task Listen()
+        {
+            while (_listener.IsListening)
+            {
+                HttpListenerContext context;
+                try
+                {
+                    context = await _listener.GetContextAsync();
+                }
+                catch (Exception)
+                {
+                    return;
+                }
+                var _ = Task.Run(() => Serve(context));
+            }
+        }
+
+        private static void Serve(HttpListenerContext context)
+        {
+            int status;
+            string text;
+            try
+            {
+                status = Answer(context.Request, out text);
+            }
+            catch (Exception ex)
+            {
+                status = 500;
+                text = ex.Message;
+            }
+            var bytes = Encoding.UTF8.GetBytes(text);
+            context.Response.StatusCode = status;
+            context.Response.ContentType = text.StartsWith("{") ? "application/json; charset=utf-8" : "text/plain; charset=utf-8";
+            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            context.Response.Close();
+        }
+
+        private static int Answer(HttpListenerRequest request, out string text)
+        {
+            var path = request.Url.AbsolutePath.TrimEnd('/');
+            if (request.HttpMethod == "GET" && path == "/tenants")
+            {
+                text = Value(CloudFolder.Items(CloudFolder.Load(), "tenants").Select(t =>
+                    new JObject { ["id"] = "/tenants/" + t["tenantId"], ["tenantId"] = t["tenantId"] }));
+                return 200;
+            }
+            if (request.HttpMethod == "GET" && path == "/subscriptions")
+            {
+                var authorization = request.Headers["Authorization"] ?? "";
+                var tenantId = CloudFolder.TenantOfToken(authorization.StartsWith("Bearer ") ? authorization.Substring(7) : null);
+                if (tenantId == null)
+                {
+                    text = "{\"error\":{\"code\":\"AuthenticationFailed\",\"message\":\"The access token names no tenant.\"}}";
+                    return 401;
+                }
+                text = Value(CloudFolder.Subscriptions(CloudFolder.Load(), tenantId).Select(s => new JObject
+                {
+                    ["id"] = "/subscriptions/" + s["subscriptionId"],
+                    ["subscriptionId"] = s["subscriptionId"],
+                    ["displayName"] = s["displayName"],
+                    ["state"] = "Enabled"
+                }));
+                return 200;
+            }
+            if (request.HttpMethod == "POST" && path == "/VSCode")
+            {
+                string body;
+                using (var reader = new StreamReader(request.InputStream, request.ContentEncoding))
+                {
+                    body = reader.ReadToEnd();
+                }
+                return LocalRun(body, out text);
+            }
+            text = "Not found: " + request.HttpMethod + " " + request.Url.AbsolutePath;
+            return 404;
+        }
+
+        private static string Value(System.Collections.Generic.IEnumerable<JObject> items)
+        {
+            return new JObject { ["value"] = new JArray(items) }.ToString(Newtonsoft.Json.Formatting.None);
+        }
+
+        /// <summary>
+        /// A command line of "-name value" pairs, a value quoted or not.
+        /// </summary>
+        private static int LocalRun(string commandLine, out string text)
+        {
+            var args = Regex.Matches(commandLine, @"-(\w+)\s+(?:""([^""]*)""|([^\s""]+))")
+                .GroupBy(m => m.Groups[1].Value)
+                .ToDictionary(g => g.Key, g => g.First().Groups[2].Success ? g.First().Groups[2].Value : g.First().Groups[3].Value);
+            string action, storageAction, jobAction;
+            args.TryGetValue("action", out action);
+            args.TryGetValue("storageAction", out storageAction);
+            args.TryGetValue("jobAction", out jobAction);
+            var local = Path.Combine(CloudFolder.Dir, "local");
+            if (action == "storage" && storageAction == "uploadRangeEncoded" && args.ContainsKey("Content") && args.ContainsKey("datalakePath"))
+            {
+                var bytes = FromHex(args["Content"]);
+                var target = Path.Combine(local, args["datalakePath"].TrimStart('/'));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.WriteAllBytes(target, bytes);
+                text = bytes.Length.ToString();
+                return 200;
+            }
+            if (action == "job" && jobAction == "submit" && args.ContainsKey("jobName") && args.ContainsKey("scriptContent"))
+            {
+                var target = Path.Combine(local, "jobs", args["jobName"] + ".usql");
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.WriteAllBytes(target, FromHex(args["scriptContent"]));
+                text = target;
+                return 200;
+            }
+            text = "Unsupported command: " + commandLine;
+            return 400;
+        }
+
+        private static byte[] FromHex(string hex)
+        {
+            return Convert.FromHexString(hex.StartsWith("0x") ? hex.Substring(2) : hex);
+        }
+
+        public void Dispose()
+        {
+            _listener.Close();
+        }
+    }
+}
