@@ -111,7 +111,7 @@ namespace DataLakeConsoleAppDotNet
         public static DataLakeAnalyticsAccount GetAccount(string tenantId, string subscriptionId, string resourceGroupName, string accountName, string workingFolder)
         {
             var credential = Authentication.GetCredentials(tenantId);
-            using (var client = GetAnalyticsClient(tenantId, subscriptionId, new Uri("https://management.azure.com/")))
+            using (var client = GetAnalyticsClient(tenantId, subscriptionId, new Uri(Constants.managementUri)))
             {
                 return client.Account.Get(resourceGroupName, accountName);
             }
@@ -207,7 +207,7 @@ namespace DataLakeConsoleAppDotNet
             {
                 try
                 {
-                    using (var analyticsClient = GetAnalyticsClient(tenantId, subscriptionId, new Uri("https://management.azure.com/")))
+                    using (var analyticsClient = GetAnalyticsClient(tenantId, subscriptionId, new Uri(Constants.managementUri)))
                     {
                         accountList = analyticsClient.Account.List(null, null);
                     }
@@ -269,7 +269,7 @@ namespace DataLakeConsoleAppDotNet
             try
             {
                 var credentials = new TokenCredentials(defaultToken);
-                using (var subscriptionClient = GetSubscriptionClient(credentials, new Uri("https://management.azure.com/")))
+                using (var subscriptionClient = GetSubscriptionClient(credentials, new Uri(Constants.managementUri)))
                 {
                     tenantList = subscriptionClient.Tenants.List();
                 }
@@ -296,7 +296,7 @@ namespace DataLakeConsoleAppDotNet
                         try
                         {
                             var credentials = new TokenCredentials(Authentication.GetCredentials(tenantId));
-                            using (var subscriptionClient = GetSubscriptionClient(credentials, new Uri("https://management.azure.com/")))
+                            using (var subscriptionClient = GetSubscriptionClient(credentials, new Uri(Constants.managementUri)))
                             {
                                 subList = subscriptionClient.Subscriptions.List();
                             }
@@ -314,7 +314,7 @@ namespace DataLakeConsoleAppDotNet
                             {
                                 try
                                 {
-                                    using (var analyticsClient = GetAnalyticsClient(tenantId, sub.SubscriptionId, new Uri("https://management.azure.com/")))
+                                    using (var analyticsClient = GetAnalyticsClient(tenantId, sub.SubscriptionId, new Uri(Constants.managementUri)))
                                     {
                                         accountList = analyticsClient.Account.List(null, null);
                                     }

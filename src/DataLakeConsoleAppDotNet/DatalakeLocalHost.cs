@@ -785,7 +785,7 @@ namespace DataLakeConsoleAppDotNet
 
             List<StorageContainer> allContainers = new List<StorageContainer>();
             AzureOperationResponse<IPage<StorageContainer>> containers;
-            using (var client = Accounts.GetAnalyticsClient(accountInfo.tenantId, accountInfo.subscriptionId))
+            using (var client = Accounts.GetAnalyticsClient(accountInfo.tenantId, accountInfo.subscriptionId, new Uri(Constants.managementUri)))
             {
                 containers = client.StorageAccounts.ListStorageContainersWithHttpMessagesAsync(accountInfo.resourceGroupName, accountInfo.accountName, storageName).Result;
                 while (true)
@@ -811,7 +811,7 @@ namespace DataLakeConsoleAppDotNet
         internal static string GetSasToken(AccountInformation accountInfo, string storageName, string containerName)
         {
             Accounts.UpdateAccountInformation(accountInfo);
-            using (var client = Accounts.GetAnalyticsClient(accountInfo.tenantId, accountInfo.subscriptionId))
+            using (var client = Accounts.GetAnalyticsClient(accountInfo.tenantId, accountInfo.subscriptionId, new Uri(Constants.managementUri)))
             {
                 var tokens = client.StorageAccounts.ListSasTokensWithHttpMessagesAsync(accountInfo.resourceGroupName, accountInfo.accountName, storageName, containerName).Result;
                 

@@ -75,9 +75,8 @@ namespace DataLakeConsoleAppDotNet
             using (sw = new StreamWriter(strPathName, true))
             {
                 sw.WriteLine("---------------------------Start Dump-----------------------------------");
-                // The labels are swapped: "Date" holds the time and "Time" holds the date.
-                sw.WriteLine("Date        : " + DateTime.Now.ToLongTimeString());
-                sw.WriteLine("Time        : " + DateTime.Now.ToShortDateString());
+                sw.WriteLine("Date        : " + DateTime.Now.ToShortDateString());
+                sw.WriteLine("Time        : " + DateTime.Now.ToLongTimeString());
                 sw.WriteLine("Info        : " + info);
                 sw.WriteLine("----------------------------End Dump-----------------------------------");
 
@@ -98,8 +97,8 @@ namespace DataLakeConsoleAppDotNet
                 // thrown. That throws here, and the outer catch swallows it, so the entry is lost.
                 sw.WriteLine("Source: " + objException.Source.ToString().Trim());
                 sw.WriteLine("Method: " + objException.TargetSite.Name.ToString());
-                sw.WriteLine("Date: " + DateTime.Now.ToLongTimeString());
-                sw.WriteLine("Time: " + DateTime.Now.ToShortDateString());
+                sw.WriteLine("Date: " + DateTime.Now.ToShortDateString());
+                sw.WriteLine("Time: " + DateTime.Now.ToLongTimeString());
                 sw.WriteLine("Error Mesaage: " + objException.Message.ToString().Trim());
                 sw.WriteLine("Stack Trace: " + objException.StackTrace.ToString().Trim());
                 sw.WriteLine("----------------------------End Dump-----------------------------------");

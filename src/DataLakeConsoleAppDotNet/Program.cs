@@ -145,15 +145,15 @@ namespace DataLakeConsoleAppDotNet
         private static DatalakeLocalHost _hostShadow;
 
         /// <summary>
-        /// Rebuilds one string from args so ParseArguments can split it again; quotes the shell
-        /// already removed are lost, so a value containing spaces splits into several tokens.
+        /// Rebuilds one string from args so ParseArguments can split it again; each argument is
+        /// quoted, so a value containing spaces stays one token.
         /// </summary>
         static void Main(string[] args)
         {
             string commandLine = "";
             for (int i = 0; i < args.Length; i++)
             {
-                commandLine = commandLine + args[i] + " ";
+                commandLine = commandLine + "\"" + args[i] + "\" ";
             }
             NameValueCollection results;
             // The returned error message is ignored; on a parse failure results is null and the
@@ -169,6 +169,10 @@ namespace DataLakeConsoleAppDotNet
             // Throws if no -action was given, since the indexer returns null.
             if (results["action"].Equals("startService"))
             {
+                if (results["managementUri"] != null)
+                {
+                    Constants.managementUri = results["managementUri"];
+                }
                 try
                 {
                     // OS must be set before OpenUrl falls back on it.
@@ -188,6 +192,8 @@ namespace DataLakeConsoleAppDotNet
                     throw;
                 }
 
+                // Serves until -action exit ends the process.
+                System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
             }
         }
     }

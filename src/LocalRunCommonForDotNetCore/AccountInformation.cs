@@ -30,7 +30,7 @@ namespace LocalRunCommonForDotNetCore
         {
         }
 
-        public AccountInformation(string accountName, string tenantId, string subscriptionId, string resourceGroupName, string workingFolder, string defaultStorage)
+        public AccountInformation(string accountName, string tenantId, string subscriptionId, string resourceGroupName, string workingFolder, string defaultStorage = null)
         {
             this.accountName = accountName;
             this.tenantId = tenantId;
