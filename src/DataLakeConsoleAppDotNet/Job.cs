@@ -612,9 +612,8 @@ namespace DataLakeConsoleAppDotNet
                             break;
                         }
 
-                        // The list is stored before "<< more >>" is added. The caller still gets
-                        // the marker because the same list instance is changed afterwards.
-                        _cachedJobList[cacheTuple] = jobExtensionList;
+                        // A copy is stored, so the "<< more >>" added below stays out of the cache.
+                        _cachedJobList[cacheTuple] = new List<JobExtension>(jobExtensionList);
                     }
                 }
                 jobExtensionList.Add(new JobExtension("<< more >>", ""));
