@@ -82,18 +82,18 @@ namespace DataLakeConsoleAppDotNet
         public string dependencies;
         public string resources;
         //--For DropAssembly etc
-        internal string credentialName;
-        internal string externalDataSourceName;
-        internal string tableValuedFunctionName;
-        internal string procedureName;
-        internal string viewName;
-        internal string tableTypeName;
-        internal string partitionName;
-        internal string statisticsName;
+        public string credentialName;
+        public string externalDataSourceName;
+        public string tableValuedFunctionName;
+        public string procedureName;
+        public string viewName;
+        public string tableTypeName;
+        public string partitionName;
+        public string statisticsName;
 
         /// <summary>
-        /// Fills only public fields whose names match a key exactly, case-sensitive; internal
-        /// fields are never set from arguments. A value that fails to parse leaves the field at
+        /// Fills only public fields whose names match a key exactly, case-sensitive. A value that
+        /// fails to parse leaves the field at
         /// null, which throws again for non-nullable int or bool, so that error escapes the loop.
         /// </summary>
         public static Parameters Parse(NameValueCollection args)

@@ -76,7 +76,7 @@ namespace DataLakeConsoleAppDotNet.Tests
                 var upload = Storage + "-storageAction uploadFile -localPath \"" + local + "\" -datalakePath /up/big.bin ";
                 service.Ok(upload + "-trackId 2,b");
                 Assert.Equal(bytes, File.ReadAllBytes(service.StorePath("adls1", "/up/big.bin")));
-                Assert.Empty(Directory.GetFiles(service.StorePath("adls1", "/up")).Where(f => !f.EndsWith("big.bin")));
+                Assert.Equal(new[] { "big.bin" }, Directory.GetFiles(service.StorePath("adls1", "/up")).Select(Path.GetFileName));
                 service.Fails(upload + "-trackId 3,b", "Forbidden");
                 File.WriteAllBytes(local, bytes.Take(10).ToArray());
                 service.Ok(upload + "-trackId 4,b -replaceIfExists true");
