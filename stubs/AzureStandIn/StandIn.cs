@@ -6,6 +6,7 @@
 //   hex-decoded bytes of uploadRangeEncoded under local/, and saves a submitted job's script as
 //   local/jobs/<jobName>.usql. The local U-SQL runtime is not rebuilt: nothing runs the script.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -115,19 +116,27 @@ namespace AzureStandIn
             return 404;
         }
 
-        private static string Value(System.Collections.Generic.IEnumerable<JObject> items)
+        private static string Value(IEnumerable<JObject> items)
         {
             return new JObject { ["value"] = new JArray(items) }.ToString(Newtonsoft.Json.Formatting.None);
         }
 
         /// <summary>
-        /// A command line of "-name value" pairs, a value quoted or not.
+        /// A command line of "-name value" pairs, a value quoted or not; a name followed by
+        /// another name, or by nothing, has the value "true", as the service reads its own.
         /// </summary>
         private static int LocalRun(string commandLine, out string text)
         {
-            var args = Regex.Matches(commandLine, @"-(\w+)\s+(?:""([^""]*)""|([^\s""]+))")
-                .GroupBy(m => m.Groups[1].Value)
-                .ToDictionary(g => g.Key, g => g.First().Groups[2].Success ? g.First().Groups[2].Value : g.First().Groups[3].Value);
+            var tokens = Regex.Matches(commandLine, @"""[^""]*""|\S+").Select(m => m.Value).ToList();
+            var args = new Dictionary<string, string>();
+            for (int i = 0; i < tokens.Count; i++)
+            {
+                if (tokens[i].StartsWith("-"))
+                {
+                    var hasValue = i + 1 < tokens.Count && !tokens[i + 1].StartsWith("-");
+                    args[tokens[i].Substring(1)] = hasValue ? tokens[++i].Trim('"') : "true";
+                }
+            }
             string action, storageAction, jobAction;
             args.TryGetValue("action", out action);
             args.TryGetValue("storageAction", out storageAction);
