@@ -10,10 +10,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
-using System.Threading.Tasks;
+using Microsoft.Analytics.LocalRunServer;
 using Microsoft.Azure.Management.DataLake.Analytics;
 using Newtonsoft.Json.Linq;
 
@@ -21,7 +20,9 @@ namespace AzureStandIn
 {
     public class StandIn : IDisposable
     {
-        private readonly HttpListener _listener = new HttpListener();
+        private delegate int Answer(HttpListenerRequest request, out string text);
+
+        private readonly HttpHandler _httpHandler;
 
         public static void Main(string[] args)
         {
@@ -34,86 +35,57 @@ namespace AzureStandIn
 
         public StandIn(int port)
         {
-            _listener.Prefixes.Add(string.Format("http://127.0.0.1:{0}/", port));
-            _listener.Start();
-            Task.Run(Listen);
+            _httpHandler = new HttpHandler(string.Format("http://127.0.0.1:{0}/", port), "/");
+            _httpHandler.RegisterHandler("tenants", Serve(Tenants));
+            _httpHandler.RegisterHandler("subscriptions", Serve(Subscriptions));
+            _httpHandler.RegisterHandler("VSCode", Serve(LocalRun));
         }
 
-        private async Task Listen()
+        private static RequestHandler Serve(Answer answer)
         {
-            while (_listener.IsListening)
+            return (string suffix, HttpListenerContext context, out string errorMessage) =>
             {
-                HttpListenerContext context;
+                int status;
+                string text;
                 try
                 {
-                    context = await _listener.GetContextAsync();
+                    status = answer(context.Request, out text);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-                    return;
+                    status = 500;
+                    text = ex.Message;
                 }
-                var _ = Task.Run(() => Serve(context));
-            }
+                errorMessage = status == 200 ? null : text;
+                HttpHandler.CreateTextualResponse(context.Response, status, text);
+                return status == 200;
+            };
         }
 
-        private static void Serve(HttpListenerContext context)
+        private static int Tenants(HttpListenerRequest request, out string text)
         {
-            int status;
-            string text;
-            try
-            {
-                status = Answer(context.Request, out text);
-            }
-            catch (Exception ex)
-            {
-                status = 500;
-                text = ex.Message;
-            }
-            var bytes = Encoding.UTF8.GetBytes(text);
-            context.Response.StatusCode = status;
-            context.Response.ContentType = text.StartsWith("{") ? "application/json; charset=utf-8" : "text/plain; charset=utf-8";
-            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            context.Response.Close();
+            text = Value(CloudFolder.Items(CloudFolder.Load(), "tenants").Select(t =>
+                new JObject { ["id"] = "/tenants/" + t["tenantId"], ["tenantId"] = t["tenantId"] }));
+            return 200;
         }
 
-        private static int Answer(HttpListenerRequest request, out string text)
+        private static int Subscriptions(HttpListenerRequest request, out string text)
         {
-            var path = request.Url.AbsolutePath.TrimEnd('/');
-            if (request.HttpMethod == "GET" && path == "/tenants")
+            var authorization = request.Headers["Authorization"] ?? "";
+            var tenantId = CloudFolder.TenantOfToken(authorization.StartsWith("Bearer ") ? authorization.Substring(7) : null);
+            if (tenantId == null)
             {
-                text = Value(CloudFolder.Items(CloudFolder.Load(), "tenants").Select(t =>
-                    new JObject { ["id"] = "/tenants/" + t["tenantId"], ["tenantId"] = t["tenantId"] }));
-                return 200;
+                text = "{\"error\":{\"code\":\"AuthenticationFailed\",\"message\":\"The access token names no tenant.\"}}";
+                return 401;
             }
-            if (request.HttpMethod == "GET" && path == "/subscriptions")
+            text = Value(CloudFolder.Subscriptions(CloudFolder.Load(), tenantId).Select(s => new JObject
             {
-                var authorization = request.Headers["Authorization"] ?? "";
-                var tenantId = CloudFolder.TenantOfToken(authorization.StartsWith("Bearer ") ? authorization.Substring(7) : null);
-                if (tenantId == null)
-                {
-                    text = "{\"error\":{\"code\":\"AuthenticationFailed\",\"message\":\"The access token names no tenant.\"}}";
-                    return 401;
-                }
-                text = Value(CloudFolder.Subscriptions(CloudFolder.Load(), tenantId).Select(s => new JObject
-                {
-                    ["id"] = "/subscriptions/" + s["subscriptionId"],
-                    ["subscriptionId"] = s["subscriptionId"],
-                    ["displayName"] = s["displayName"],
-                    ["state"] = "Enabled"
-                }));
-                return 200;
-            }
-            if (request.HttpMethod == "POST" && path == "/VSCode")
-            {
-                string body;
-                using (var reader = new StreamReader(request.InputStream, request.ContentEncoding))
-                {
-                    body = reader.ReadToEnd();
-                }
-                return LocalRun(body, out text);
-            }
-            text = "Not found: " + request.HttpMethod + " " + request.Url.AbsolutePath;
-            return 404;
+                ["id"] = "/subscriptions/" + s["subscriptionId"],
+                ["subscriptionId"] = s["subscriptionId"],
+                ["displayName"] = s["displayName"],
+                ["state"] = "Enabled"
+            }));
+            return 200;
         }
 
         private static string Value(IEnumerable<JObject> items)
@@ -125,8 +97,9 @@ namespace AzureStandIn
         /// A command line of "-name value" pairs, a value quoted or not; a name followed by
         /// another name, or by nothing, has the value "true", as the service reads its own.
         /// </summary>
-        private static int LocalRun(string commandLine, out string text)
+        private static int LocalRun(HttpListenerRequest request, out string text)
         {
+            var commandLine = HttpHandler.GetTextualRequestBody(request);
             var tokens = Regex.Matches(commandLine, @"""[^""]*""|\S+").Select(m => m.Value).ToList();
             var args = new Dictionary<string, string>();
             for (int i = 0; i < tokens.Count; i++)
@@ -170,7 +143,7 @@ namespace AzureStandIn
 
         public void Dispose()
         {
-            _listener.Close();
+            _httpHandler.Dispose();
         }
     }
 }

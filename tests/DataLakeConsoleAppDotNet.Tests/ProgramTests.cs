@@ -46,6 +46,7 @@ namespace DataLakeConsoleAppDotNet.Tests
                     Assert.Equal(200, Service.Post(uri, "-action setupUserNameAndACLPath -userName someone -aclPath /acl", out text));
                     var log = Directory.GetFiles(Path.Combine(work, "log")).Select(File.ReadAllText).Single();
                     Assert.Contains("ACL: /acl Username: someone", log);
+                    Assert.Contains("Date        : " + DateTime.Now.ToShortDateString(), log);
 
                     Assert.Equal(200, Service.Post(uri, "-action exit", out text));
                     Assert.True(process.WaitForExit(10000));
