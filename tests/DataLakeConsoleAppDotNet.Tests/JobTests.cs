@@ -120,7 +120,7 @@ namespace DataLakeConsoleAppDotNet.Tests
         {
             using (var service = new Service())
             {
-                service.Fails(Jobs + "-jobAction submit -scriptPath /none/x.usql -jobName n", "/none/x.usql");
+                service.Fails(Jobs + "-jobAction submit -scriptPath /none/x.usql -jobName n", "/none/x.usql", 500);
                 service.Fails(Jobs + "-jobAction getJobInfo -uuid not-a-guid", "Guid");
                 service.Fails(Jobs + "-jobAction getJobInfo -uuid " + Guid.NewGuid(), "does not exist");
                 service.Fails(Jobs + "-jobAction registerAssembly -databaseName master", "assemblyPath cannot be null or empty.");

@@ -85,13 +85,13 @@ namespace DataLakeConsoleAppDotNet.Tests
         }
 
         /// <summary>
-        /// Sends the command and asserts a 400 or 500 whose text holds the words.
+        /// Sends the command and asserts that status, with a text that holds the words.
         /// </summary>
-        public void Fails(string body, string words)
+        public void Fails(string body, string words, int expected = 400)
         {
             string text;
             var status = Send(body, out text);
-            Assert.True(status == 400 || status == 500, status + ": " + text);
+            Assert.True(status == expected, status + ": " + text);
             Assert.Contains(words, text);
         }
 
