@@ -25,7 +25,7 @@ namespace Microsoft.Azure.Management.DataLake.Analytics
 
         public string SubscriptionId { get; set; }
 
-        public ServiceClientCredentials Credentials { get; private set; }
+        internal ServiceClientCredentials Credentials { get; private set; }
 
         public AccountOperations Account { get; private set; }
 

@@ -112,7 +112,6 @@ namespace Microsoft.Azure.Management.DataLake.Analytics.Models
 
     public class JobErrorDetails
     {
-        public string Message { get; set; }
     }
 
     public class JobInformation
