@@ -1261,7 +1261,9 @@ namespace DataLakeConsoleAppDotNet
                 _statusList[p.trackId] = new StatusExtension(string.Format(@"Upload to {0}", p.datalakePath), @"Not Started", p.accountName, p.storageName);
                 if (p.accountName.Equals(Constants.localAccount))
                 {
-                  return UploadToLocal(p, context, out errorMessage, out statusCode);
+                  var uploaded = UploadToLocal(p, context, out errorMessage, out statusCode);
+                  _statusList[p.trackId] = new StatusExtension(string.Format(@"Upload to {0}", p.datalakePath), uploaded ? "succeeded" : "failed", p.accountName, defaultStorage);
+                  return uploaded;
                 }
 
                 defaultStorage = UploadRange(p);
@@ -1488,6 +1490,8 @@ namespace DataLakeConsoleAppDotNet
                         throw new Exception(result.Response.ReasonPhrase);
                     }
                 }
+                response = statusCode.ToString();
+                HttpHandler.CreateTextualResponse(context.Response, statusCode, response);
             }
             catch (AggregateException ex)
             {

@@ -28,18 +28,18 @@ namespace DataLakeConsoleAppDotNet
 
         /// <summary>
         /// Cuts into roughly equal parts no longer than maxRegionLength, with the remainder in the
-        /// last part. Example: length 10, max 4 gives 3 parts of 3, 3, 4. Destination offsets of
-        /// the parts restart at 0, not at this region's DestinationOffset.
+        /// last part. Example: length 10, max 4 gives 3 parts of 4, 4, 2. Destination offsets of
+        /// the parts start at this region's DestinationOffset.
         /// </summary>
         public IEnumerable<Region> Split(long maxRegionLength)
         {
             if (this.Length > maxRegionLength)
             {
                 var splitCount = (int)Math.Ceiling(((double)this.Length / (double)maxRegionLength));
-                var regionLength = (long)(this.Length / splitCount);
+                var regionLength = (long)((this.Length + splitCount - 1) / splitCount);
 
                 var sourceOffset = this.SourceOffset;
-                long destOffset = 0;
+                long destOffset = this.DestinationOffset;
                 long remainingLength = this.Length;
                 for (var i = 0; i < splitCount - 1; i++)
                 {

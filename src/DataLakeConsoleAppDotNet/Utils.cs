@@ -238,7 +238,7 @@ namespace DataLakeConsoleAppDotNet
 
         /// <summary>
         /// Returns the status code even for error responses, reading their body. A failure with no
-        /// response (e.g. connection refused) leaves response null and throws below.
+        /// response (e.g. connection refused) throws its WebException.
         /// </summary>
         internal static int RaiseRequest(string requestUri, string method, string body, out string outputs, Encoding encoding = null, bool keepAlive = false)
         {
@@ -279,6 +279,10 @@ namespace DataLakeConsoleAppDotNet
             catch (WebException wex)
             {
                 response = wex.Response as HttpWebResponse;
+                if (response == null)
+                {
+                    throw;
+                }
             }
 
             // The response body is decoded with the same encoding as the request.

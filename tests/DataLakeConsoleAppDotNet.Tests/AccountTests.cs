@@ -92,6 +92,7 @@ namespace DataLakeConsoleAppDotNet.Tests
 
                 service.Ok("-action storage -storageAction uploadToLocal -localPath \"" + data + "\" -datalakePath /in/a.txt -localRunServer 127.0.0.1:" + service.StandInPort);
                 service.Ok("-action storage -storageAction uploadFile -localPath \"" + data + "\" -datalakePath /in/b.txt -trackId 8,l" + local);
+                Assert.Equal("succeeded", (string)JObject.Parse(service.Ok("-action storage -storageAction checkStatus -trackId 8,l"))["status"]);
                 service.Ok("-action job -jobAction submit -scriptPath \"" + script + "\" -jobName ls" + local);
                 service.Ok("-action job -jobAction submitContent -scriptContent \"SELECT 6;\" -jobName lc" + local);
                 service.Ok("-action job -jobAction compile -scriptPath \"" + script + "\"" + local);

@@ -98,13 +98,22 @@ namespace DataLakeConsoleAppDotNet.Tests
         }
 
         [Fact]
+        public void SplitKeepsPartsWithinTheMaximumFromTheDestinationOffset()
+        {
+            var parts = new Region(5, 11, 7).Split(4).ToList();
+            Assert.Equal(new long[] { 4, 4, 3 }, parts.Select(r => r.Length));
+            Assert.Equal(new long[] { 5, 9, 13 }, parts.Select(r => r.SourceOffset));
+            Assert.Equal(new long[] { 7, 11, 15 }, parts.Select(r => r.DestinationOffset));
+        }
+
+        [Fact]
         public void DeleteFileAndFolder()
         {
             using (var service = new Service())
             {
                 var file = service.WriteStoreFile("/d/x.txt", "x");
                 service.WriteStoreFile("/d/sub/y.txt", "y");
-                Assert.Equal("", service.Ok(Storage + "-storageAction deletePath -storageName adls1 -datalakePath /d/x.txt"));
+                Assert.Equal("200", service.Ok(Storage + "-storageAction deletePath -storageName adls1 -datalakePath /d/x.txt"));
                 Assert.False(File.Exists(file));
                 service.Ok(Storage + "-storageAction deletePath -storageName adls1 -datalakePath /d/");
                 Assert.False(Directory.Exists(service.StorePath("adls1", "/d")));
@@ -121,6 +130,9 @@ namespace DataLakeConsoleAppDotNet.Tests
                 service.Fails(Storage + "-storageAction uploadFile -localPath /none/here.bin -datalakePath /x -trackId 7,c", "here.bin");
                 service.Fails(Storage + "-storageAction listPath -datalakePath / -listSize 2", "Object reference");
                 service.Fails(Storage + "-storageAction shuffle", "invalid storage action shuffle");
+                var data = Path.Combine(service.Work, "data.txt");
+                File.WriteAllText(data, "x");
+                service.Fails("-action storage -storageAction uploadToLocal -localPath \"" + data + "\" -datalakePath /x -localRunServer 127.0.0.1:" + Service.FreePort(), "refused");
             }
         }
     }
