@@ -76,14 +76,14 @@ namespace DataLakeConsoleAppDotNet
         #region Account info update.
 
         /// <summary>
-        /// Clears the shared list in place, so an enumerable already returned from GetAccountList
-        /// becomes empty too.
+        /// Assigns a new empty list, so an enumerable already returned from GetAccountList keeps
+        /// the previous contents.
         /// </summary>
         public static void ResetCache()
         {
             lock (_accountCacheLock)
             {
-                _accountsCache.Clear();
+                _accountsCache = new List<AccountExtension>();
             }
         }
 
@@ -200,7 +200,7 @@ namespace DataLakeConsoleAppDotNet
         public static List<AccountExtension> DoListAccountsFromSub(string workingFolder, string tenantId, string subscriptionId)
         {
             List<AccountExtension> result = new List<AccountExtension>();
-            IPage<DataLakeAnalyticsAccount> accountList = null;
+            List<DataLakeAnalyticsAccount> accountList = null;
             // With retryMax 3 there are up to four attempts. If every attempt fails, nothing is
             // added and an empty list is returned.
             for (int i = 0; i <= Constants.retryMax; i++)
@@ -209,7 +209,13 @@ namespace DataLakeConsoleAppDotNet
                 {
                     using (var analyticsClient = GetAnalyticsClient(tenantId, subscriptionId, new Uri(Constants.managementUri)))
                     {
-                        accountList = analyticsClient.Account.List(null, null);
+                        var page = analyticsClient.Account.List(null, null);
+                        accountList = new List<DataLakeAnalyticsAccount>(page);
+                        while (!string.IsNullOrEmpty(page.NextPageLink))
+                        {
+                            page = analyticsClient.Account.ListNext(page.NextPageLink);
+                            accountList.AddRange(page);
+                        }
                     }
                 }
                 catch (Microsoft.Rest.Azure.CloudException e)
@@ -309,14 +315,20 @@ namespace DataLakeConsoleAppDotNet
 
                         Parallel.ForEach(subList, sub =>
                         {
-                            IPage<DataLakeAnalyticsAccount> accountList = null;
+                            List<DataLakeAnalyticsAccount> accountList = null;
                             for (int j = 0; j <= Constants.retryMax; j++)
                             {
                                 try
                                 {
                                     using (var analyticsClient = GetAnalyticsClient(tenantId, sub.SubscriptionId, new Uri(Constants.managementUri)))
                                     {
-                                        accountList = analyticsClient.Account.List(null, null);
+                                        var page = analyticsClient.Account.List(null, null);
+                                        accountList = new List<DataLakeAnalyticsAccount>(page);
+                                        while (!string.IsNullOrEmpty(page.NextPageLink))
+                                        {
+                                            page = analyticsClient.Account.ListNext(page.NextPageLink);
+                                            accountList.AddRange(page);
+                                        }
                                     }
                                 }
                                 catch (Microsoft.Rest.Azure.CloudException e)
@@ -363,16 +375,18 @@ namespace DataLakeConsoleAppDotNet
         }
 
         /// <summary>
-        /// Takes the text between the last "resourceGroups/" and the last "/providers/". Example:
+        /// Takes the text between the last "resourceGroups/" (in any case) and the last
+        /// "/providers/". Example:
         /// "/subscriptions/s1/resourceGroups/rg1/providers/Microsoft.DataLakeAnalytics/accounts/a1"
-        /// gives "rg1". Returns null when "/providers/" is absent or not after that point.
+        /// gives "rg1". Returns null when either is absent or "/providers/" is not after that point.
         /// </summary>
         private static string GetResourceGroupName(string id)
         {
             var resourceGroupKeyLength = "resourceGroups/".Length;
-            var start = id.LastIndexOf("resourceGroups/") + resourceGroupKeyLength;
+            var found = id.LastIndexOf("resourceGroups/", StringComparison.OrdinalIgnoreCase);
+            var start = found + resourceGroupKeyLength;
             var end = id.LastIndexOf("/providers/");
-            if (start != -1 && end != -1 && end > start)
+            if (found != -1 && end != -1 && end > start)
             {
                 return id.Substring(start, end - start);
             }

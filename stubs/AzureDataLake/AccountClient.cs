@@ -77,6 +77,11 @@ namespace Microsoft.Azure.Management.DataLake.Analytics
             return new Page<DataLakeAnalyticsAccount>(CloudFolder.Items(_client.FindSubscription(), "accounts").Select(a => ToAccount(_client.SubscriptionId, a)));
         }
 
+        public IPage<DataLakeAnalyticsAccount> ListNext(string nextPageLink)
+        {
+            return new Page<DataLakeAnalyticsAccount>(Enumerable.Empty<DataLakeAnalyticsAccount>());
+        }
+
         private static DataLakeAnalyticsAccount ToAccount(string subscriptionId, JObject account)
         {
             return new DataLakeAnalyticsAccount
