@@ -406,7 +406,10 @@ namespace DataLakeConsoleAppDotNet
                         // DpiRegister starts with '/'.
                         p.datalakePath = destPath;
                         string errMsg;
-                        DatalakeLocalHost.UploadToLocal(p, out errMsg);
+                        if (DatalakeLocalHost.UploadToLocal(p, out errMsg) != (int)HttpStatusCode.OK)
+                        {
+                            throw new InvalidOperationException("Upload " + filePath + " failed." + errMsg);
+                        }
                     }
                     else
                     {

@@ -93,14 +93,13 @@ namespace DataLakeConsoleAppDotNet
             using (sw = new StreamWriter(strPathName, true))
             {
                 sw.WriteLine("---------------------------Start Dump-----------------------------------");
-                // Source, TargetSite or StackTrace can be null for an exception that was never
-                // thrown. That throws here, and the outer catch swallows it, so the entry is lost.
-                sw.WriteLine("Source: " + objException.Source.ToString().Trim());
-                sw.WriteLine("Method: " + objException.TargetSite.Name.ToString());
+                // Source, TargetSite and StackTrace are null for an exception that was never thrown.
+                sw.WriteLine("Source: " + objException.Source?.Trim());
+                sw.WriteLine("Method: " + objException.TargetSite?.Name);
                 sw.WriteLine("Date: " + DateTime.Now.ToShortDateString());
                 sw.WriteLine("Time: " + DateTime.Now.ToLongTimeString());
                 sw.WriteLine("Error Mesaage: " + objException.Message.ToString().Trim());
-                sw.WriteLine("Stack Trace: " + objException.StackTrace.ToString().Trim());
+                sw.WriteLine("Stack Trace: " + objException.StackTrace?.Trim());
                 sw.WriteLine("----------------------------End Dump-----------------------------------");
             }
         }

@@ -93,8 +93,7 @@ namespace DataLakeConsoleAppDotNet
 
         /// <summary>
         /// Fills only public fields whose names match a key exactly, case-sensitive. A value that
-        /// fails to parse leaves the field at
-        /// null, which throws again for non-nullable int or bool, so that error escapes the loop.
+        /// fails to parse throws ArgumentException naming the field.
         /// </summary>
         public static Parameters Parse(NameValueCollection args)
         {
@@ -130,9 +129,7 @@ namespace DataLakeConsoleAppDotNet
                 }
                 catch (Exception)
                 {
-                    // Resets to null on any failure, including the default values set in the field
-                    // initialisers.
-                    f.SetValue(result, null);
+                    throw new ArgumentException(string.Format("Invalid value for {0} : {1}", f.Name, args[f.Name]));
                 }
             }
             return result;
@@ -156,9 +153,11 @@ namespace DataLakeConsoleAppDotNet
                 commandLine = commandLine + "\"" + args[i] + "\" ";
             }
             NameValueCollection results;
-            // The returned error message is ignored; on a parse failure results is null and the
-            // next lines throw.
-            Utils.GetArgumentsFromCommandline(commandLine, out results);
+            var errorMessage = Utils.GetArgumentsFromCommandline(commandLine, out results);
+            if (errorMessage != null)
+            {
+                throw new ArgumentException(errorMessage);
+            }
 
             string baseAddress;
             string baseAddressShadow;
@@ -166,8 +165,7 @@ namespace DataLakeConsoleAppDotNet
             baseAddress = string.Format("http://localhost:{0}/DataLake/", results["port"]);
             baseAddressShadow = string.Format("http://127.0.0.1:{0}/DataLake/", results["port"]);
 
-            // Throws if no -action was given, since the indexer returns null.
-            if (results["action"].Equals("startService"))
+            if ("startService".Equals(results["action"]))
             {
                 if (results["managementUri"] != null)
                 {
