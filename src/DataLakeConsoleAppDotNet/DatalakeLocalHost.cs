@@ -1261,16 +1261,16 @@ namespace DataLakeConsoleAppDotNet
                 _statusList[p.trackId] = new StatusExtension(string.Format(@"Upload to {0}", p.datalakePath), @"Not Started", p.accountName, p.storageName);
                 if (p.accountName.Equals(Constants.localAccount))
                 {
-                  var uploaded = UploadToLocal(p, context, out errorMessage, out statusCode);
-                  _statusList[p.trackId] = new StatusExtension(string.Format(@"Upload to {0}", p.datalakePath), uploaded ? "succeeded" : "failed", p.accountName, defaultStorage);
-                  return uploaded;
+                  UploadToLocal(p, context, out errorMessage, out statusCode);
                 }
+                else
+                {
+                    defaultStorage = UploadRange(p);
 
-                defaultStorage = UploadRange(p);
+                    response = statusCode.ToString();
 
-                response = statusCode.ToString();
-
-                HttpHandler.CreateTextualResponse(context.Response, statusCode, response);
+                    HttpHandler.CreateTextualResponse(context.Response, statusCode, response);
+                }
             }
             catch (AggregateException ex)
             {
